@@ -1,0 +1,14 @@
+/*
+ * Starts the Windows Forms application with Form1 as its main window.
+ */
+namespace PrepStep;
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        ApplicationConfiguration.Initialize();
+        Application.Run(new Form1());
+    }
+}

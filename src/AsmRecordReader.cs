@@ -153,7 +153,7 @@ public static class AsmRecordReader
     {
         var testo = Encoding.Latin1.GetString(dati);
 
-        var configNames = ConfigNameRegex.Matches(testo).ToList();
+        var configNames = ConfigNameRegex.Matches(testo).Cast<Match>().ToList();
         // Every ConfigName tag must also parse with the full pattern; if the counts differ, some
         // record has another shape and the instance map would be incomplete, so reading stops.
         var conteggioConfigName = ContaOccorrenze(testo, "ãConfigName\0");

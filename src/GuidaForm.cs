@@ -161,7 +161,7 @@ public class GuidaForm : Form
                 // default text cursor is not put back over the arrow.
                 case WM_SETCURSOR:
                     Cursor.Current = Cursors.Arrow;
-                    m.Result = 1;
+                    m.Result = (nint)1;
                     return;
             }
 

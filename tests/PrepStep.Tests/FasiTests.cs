@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Drawing;
 using static PrepStep.Tests.Prova;
 
@@ -62,6 +63,20 @@ public class FasiTests
         AllApertura(f => Premi(f, "OK"));
         Chiama(form, "CaricaDatabase", nonDb);
         Assert.Equal(db, Campo<string>(form, "_dbPath"));
+    });
+
+    [Fact]
+    public void AggiornaIndiceScandisceIlDiscoXNelDatabaseELoCarica() => ConForm(form =>
+    {
+        // On Linux the disk X:\ is a folder of that name in the working directory.
+        var cartella = NuovaCartella();
+        Directory.CreateDirectory(Path.Combine(cartella, @"X:\", "Fam"));
+        File.WriteAllText(Path.Combine(cartella, @"X:\", "Fam", "A.prt.1"), "");
+        Imposta(form, "_dbPath", Path.Combine(cartella, "cad_index.db"));
+        Environment.CurrentDirectory = cartella;
+        Chiama(form, "AggiornaIndice");
+        Assert.Contains("(1 file indicizzati)", Campo<Label>(form, "_lblDb").Text);
+        Assert.Equal("Pronto.", Campo<Label>(form, "_lblStatus").Text);
     });
 
     [Fact]
@@ -138,6 +153,23 @@ public class FasiTests
         Assert.Equal("parte", File.ReadAllText(Path.Combine(raw, "PARTA.prt.1")));
         Assert.Equal("", Campo<DataGridView>(form, "_gridRaw").Rows[2].Cells[1].Value);
         Assert.StartsWith("2 componenti con percorso CAD trovato su 3. 2 file copiati", Campo<Label>(form, "_lblImportStatus").Text);
+    });
+
+    [Fact]
+    public void ApriInEsploraRisorseSelezionaIlPrimoPercorsoDellaRiga() => ConForm(form =>
+    {
+        var cartella = NuovaCartella();
+        var explorer = Path.Combine(cartella, "explorer.exe");
+        File.WriteAllText(explorer, $"#!/bin/sh\necho \"$*\" > {cartella}/chiamata\n");
+        Process.Start("chmod", $"+x {explorer}")!.WaitForExit();
+        Environment.SetEnvironmentVariable("PATH", cartella + ":" + Environment.GetEnvironmentVariable("PATH"));
+        var griglia = Campo<DataGridView>(form, "_gridRaw");
+        griglia.Rows.Add("PARTA", "/srv/A/PARTA.prt.1; /srv/B/PARTA.prt.1");
+        griglia.CurrentCell = griglia.Rows[0].Cells[0];
+        Chiama(form, "ApriCartellaFileSelezionato");
+        var chiamata = Path.Combine(cartella, "chiamata");
+        for (var attese = 0; attese < 100 && !File.Exists(chiamata); attese++) Thread.Sleep(50);
+        Assert.Equal("/select,/srv/A/PARTA.prt.1", File.ReadAllText(chiamata).Trim());
     });
 
     [Fact]

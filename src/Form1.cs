@@ -1332,10 +1332,12 @@ public class Form1 : Form
         dialog.Annullato += (_, _) => cts.Cancel();
         var scanTask = Indexer.ScanAsync(RadiceDiscoDefault, dbPath, progress, cts.Token);
         // Runs on a pool thread when the scan ends, whatever the outcome, and closes the dialog
-        // through BeginInvoke because forms must be touched on the UI thread.
+        // through this form's BeginInvoke because forms must be touched on the UI thread; the UI
+        // thread runs it from the dialog's modal loop, even if the scan ended before the dialog
+        // was shown.
         scanTask.ContinueWith(_ =>
         {
-            if (dialog.Visible) dialog.BeginInvoke(new Action(dialog.Close));
+            BeginInvoke(new Action(dialog.Close));
         },
             TaskScheduler.Default);
         // Blocks here until the dialog closes.

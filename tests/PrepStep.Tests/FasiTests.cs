@@ -77,6 +77,16 @@ public class FasiTests
         Chiama(form, "AggiornaIndice");
         Assert.Contains("(1 file indicizzati)", Campo<Label>(form, "_lblDb").Text);
         Assert.Equal("Pronto.", Campo<Label>(form, "_lblStatus").Text);
+
+        // A scan that ends before its dialog is shown still closes it; a failed one is reported.
+        Imposta(form, "_dbPath", Path.Combine(cartella, "manca", "cad_index.db"));
+        AllApertura(f => Premi(f, "OK"));
+        // Holding the dialog back lets the scan end before it is shown.
+        EventHandler attesa = (_, _) => Thread.Sleep(500);
+        Application.EnterThreadModal += attesa;
+        Chiama(form, "AggiornaIndice");
+        Application.EnterThreadModal -= attesa;
+        Assert.Equal("Aggiornamento fallito.", Campo<Label>(form, "_lblStatus").Text);
     });
 
     [Fact]

@@ -49,7 +49,7 @@ static class Prova
             catch (Exception ex) { errore = ex; }
             finally { fatto.Set(); }
         });
-        fatto.Wait();
+        Assert.True(fatto.Wait(TimeSpan.FromMinutes(1)), "Form1 bloccata da una finestra rimasta aperta");
         if (errore != null) ExceptionDispatchInfo.Capture(errore).Throw();
     }
 

@@ -1109,7 +1109,8 @@ public class Form1 : Form
         // returns.
         progressForm.Shown += async (_, _) =>
         {
-            await task;
+            // Waits for the walk whatever its outcome; the await below rethrows its exception.
+            await Task.WhenAny(task);
             progressForm.Close();
         };
 

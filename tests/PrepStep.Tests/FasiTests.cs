@@ -196,6 +196,13 @@ public class FasiTests
         Assert.Equal(["PARTA prt Trovati e copiati in raw (3)", "SUB asm Trovati e copiati in raw (3)", "PARTB prt Trovati e copiati in raw (3)", "MANCA1  Non trovati nell'indice (1)"], righe);
         Assert.Equal(["PARTA.prt.1", "PARTB.prt.4", "SUB.asm.1", "TOP.asm.1"], Directory.GetFiles(raw).Select(Path.GetFileName).OrderBy(n => n));
         Assert.Equal("Componenti referenziati: 2 PRT e 1 sotto-assiemi trovati e copiati in raw, 1 codici referenziati non trovati nell'indice.", Campo<Label>(form, "_lblImportStatus").Text);
+
+        // A walk that fails on a database it cannot read still closes its dialog.
+        var nonDb = Path.Combine(NuovaCartella(), "altro.db");
+        File.WriteAllText(nonDb, "non un database SQLite, ma abbastanza lungo da avere un'intestazione da rifiutare");
+        Imposta(form, "_dbPath", nonDb);
+        Chiama(form, "TrovaPrtReferenziati");
+        Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f is ProgressoComponentiForm);
     });
 
     [Fact]

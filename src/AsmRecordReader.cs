@@ -210,13 +210,13 @@ public static class AsmRecordReader
         }
         foreach (Match match in MemberRegex.Matches(corpo))
         {
-            risultato.Add((AsInt(match.Groups[1].Value), AsInt(match.Groups[2].Value), match.Groups[3].Value));
-            // Stopping at the declared count ignores any later e3 records beyond the members; with
-            // a declared count of 0 this check never fires.
+            // Stopping at the declared count, the first member included, ignores any later e3
+            // records beyond the members.
             if (risultato.Count == conteggioDichiarato)
             {
                 break;
             }
+            risultato.Add((AsInt(match.Groups[1].Value), AsInt(match.Groups[2].Value), match.Groups[3].Value));
         }
 
         // A count differing from the declared one means the regexes lost alignment with the

@@ -14,6 +14,8 @@ public class RegoleTests
     {
         var membri = AsmRecordReader.LeggiMembri(Latin1.GetBytes(ConfigName + Assieme("BASE", "VITE<VITE_M6>", "CFGGEN")));
         Assert.Equal([new(1, 2, "BASE", "BASE"), new(2, 2, "VITE", "VITE_M6"), new AsmRecordReader.Membro(3, 2, "CFG", "CFGGEN")], membri);
+        // Records past the declared count are not members.
+        Assert.Equal([new AsmRecordReader.Membro(1, 2, "A", "A")], AsmRecordReader.LeggiMembri(Latin1.GetBytes(Assieme("A", "B").Replace("\0\0\0\u0002", "\0\0\0\u0001"))));
     }
 
     [Theory]

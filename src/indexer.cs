@@ -104,6 +104,14 @@ public static class Indexer
             .Where(c => !c.StartsWith("temp_", StringComparison.OrdinalIgnoreCase))
             .ToArray()!;
 
+        // Rows of top-level folders that are gone since an earlier scan are removed too.
+        using (var cmd = con.CreateCommand())
+        {
+            cmd.CommandText = $"DELETE FROM files WHERE cartella_radice NOT IN ({string.Join(", ", cartelle.Select((_, i) => "@c" + i))})";
+            for (var i = 0; i < cartelle.Length; i++) cmd.Parameters.AddWithValue("@c" + i, cartelle[i]);
+            cmd.ExecuteNonQuery();
+        }
+
         // Fotografia a scan-start: stato precedente di ogni radice + denominatore
         // complessivo. I totali live invece dipendono solo dalle chiavi primarie.
         var previstiPerCartella = new Dictionary<string, long>();

@@ -72,6 +72,10 @@ public class RegoleTests
         File.Delete(Path.Combine(radice, "Fam", "sub", "A.prt.3"));
         Indexer.ScanAsync(radice, db, new Progress<ScanProgress>(), CancellationToken.None).Wait();
         Assert.Equal(["Altra/A.prt.2", "Fam/A.prt.3"], UltimeVersioni(db));
+
+        Directory.Delete(Path.Combine(radice, "Altra"), true);
+        Indexer.ScanAsync(radice, db, new Progress<ScanProgress>(), CancellationToken.None).Wait();
+        Assert.Equal(["Fam/A.prt.3"], UltimeVersioni(db));
     }
 
     static List<string> UltimeVersioni(string db)

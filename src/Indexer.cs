@@ -102,7 +102,7 @@ public static class Indexer
         var cartelle = Directory.GetDirectories(root)
             .Select(Path.GetFileName)
             .Where(c => !c.StartsWith("temp_", StringComparison.OrdinalIgnoreCase))
-            .ToArray()!;
+            .ToArray();
 
         // Rows of top-level folders that are gone since an earlier scan are removed too.
         using (var cmd = con.CreateCommand())

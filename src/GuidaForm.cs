@@ -334,21 +334,21 @@ public class GuidaForm : Form
 
         // For "Panoramica", which has no steps but has a note, this yields the title, a blank
         // line, the intro, then a blank line and a "Nota" block in the info colours.
-        bn(sezione.Titolo + "\n\n", fontTitolo, UiStile.ColorePrimario);
-        bn(sezione.Intro + "\n", fontIntro, ColoreTesto);
+        AggiungiTesto(sezione.Titolo + "\n\n", fontTitolo, UiStile.ColorePrimario);
+        AggiungiTesto(sezione.Intro + "\n", fontIntro, ColoreTesto);
 
         // The pattern rejects both null and an empty array, so a section with no steps gets no
         // extra blank line.
         if (sezione.Passi is { Length: > 0 })
         {
-            bn("\n", fontIntro, ColoreTesto);
+            AggiungiTesto("\n", fontIntro, ColoreTesto);
             for (int i = 0; i < sezione.Passi.Length; i++)
             {
                 // Each step is two runs: the number, for example "1.  ", in bold primary colour,
                 // then the text followed by "\n\n", which leaves a blank line between steps; both
                 // runs use indent 8.
-                bn($"{i + 1}.  ", fontPasso, UiStile.ColorePrimario, indent: 8);
-                bn(sezione.Passi[i] + "\n\n", fontIntro, ColoreTesto, indent: 8);
+                AggiungiTesto($"{i + 1}.  ", fontPasso, UiStile.ColorePrimario, indent: 8);
+                AggiungiTesto(sezione.Passi[i] + "\n\n", fontIntro, ColoreTesto, indent: 8);
             }
         }
 
@@ -363,16 +363,16 @@ public class GuidaForm : Form
             // The heading word and both colours all follow the same `NotaAttenzione` flag, so a
             // note cannot mix the warning heading with the info palette.
             var intestazione = sezione.NotaAttenzione ? "Attenzione" : "Nota";
-            bn("\n", fontIntro, ColoreTesto);
+            AggiungiTesto("\n", fontIntro, ColoreTesto);
             // The leading space, plus the trailing space on the body line, widen the background
             // highlight by one character on each side, since `SelectionBackColor` colours only the
             // characters themselves.
-            bn(" " + intestazione + "\n", fontPasso, testo, indent: 12, sfondo: sfondo);
-            bn(" " + sezione.NotaTesto + " \n", fontIntro, ColoreTesto, indent: 12, sfondo: sfondo);
+            AggiungiTesto(" " + intestazione + "\n", fontPasso, testo, indent: 12, sfondo: sfondo);
+            AggiungiTesto(" " + sezione.NotaTesto + " \n", fontIntro, ColoreTesto, indent: 12, sfondo: sfondo);
         }
 
-        // This collapses the selection left by the last `bn` call to an empty caret at the start,
-        // so no styled run stays highlighted as selected.
+        // This collapses the selection left by the last `AggiungiTesto` call to an empty caret at the
+        // start, so no styled run stays highlighted as selected.
         box.SelectionStart = 0;
         box.SelectionLength = 0;
 
@@ -381,7 +381,7 @@ public class GuidaForm : Form
         // background and indent. For example, with 20 characters already present, appending "1.  "
         // selects characters 20 to 24. Every property is set on each call, with `null` background
         // falling back to the box colour, so no formatting carries over from the previous run.
-        void bn(
+        void AggiungiTesto(
             string testo,
             Font font,
             Color colore,

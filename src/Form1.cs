@@ -314,9 +314,8 @@ public class Form1 : Form
     private bool AvantiConsentito(int fase) => fase switch
     {
         0 => _dbPath != null && _cartellaLavoro != null,
-        1 => !(_righeCorrenti is not { Count: > 0 }) && _ultimaVerifica != null,
-        2 => !(_ultimaCartellaRaw == null),
-        3 => true,
+        1 => _righeCorrenti is { Count: > 0 } && _ultimaVerifica != null,
+        2 => _ultimaCartellaRaw != null,
         _ => true,
     };
 

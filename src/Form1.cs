@@ -1166,9 +1166,8 @@ public class Form1 : Form
         conn.Open();
 
         // Per ogni codice si tiene un solo percorso per tipo_file: il più recente.
-        var query = "SELECT tipo_file, percorso_completo FROM files_ultima_versione\nWHERE LOWER(codice) = LOWER(@codice) AND LOWER(tipo_file) IN (" + string.Join(",", TipiPredefiniti.Select((_, i) => $"@tipo{i}")) + ")\nORDER BY tipo_file, data_modifica DESC";
         using var cmd = conn.CreateCommand();
-        cmd.CommandText = query;
+        cmd.CommandText = "SELECT tipo_file, percorso_completo FROM files_ultima_versione\nWHERE LOWER(codice) = LOWER(@codice) AND LOWER(tipo_file) IN (" + string.Join(",", TipiPredefiniti.Select((_, i) => $"@tipo{i}")) + ")\nORDER BY tipo_file, data_modifica DESC";
         var pCodice = cmd.Parameters.Add("@codice", SqliteType.Text);
         for (int i = 0; i < TipiPredefiniti.Length; i++)
             cmd.Parameters.AddWithValue($"@tipo{i}", TipiPredefiniti[i]);

@@ -1102,7 +1102,7 @@ public class Form1 : Form
         using var progressForm = new ProgressoComponentiForm();
         // Created on the UI thread, so the worker's reports are posted back to that thread before
         // they update the dialog.
-        var progress = new Progress<(int done, int total)>(p => progressForm.Aggiorna(p.done, p.total));
+        var progress = new Progress<(int fatti, int totale)>(p => progressForm.Aggiorna(p.fatti, p.totale));
         var task = Task.Run(() => RisolviAlberoComponenti(asmIniziali, progress));
         // Closing is done in Shown so the dialog is already open when Close runs; ShowDialog then
         // returns.

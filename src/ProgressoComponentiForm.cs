@@ -33,11 +33,11 @@ public sealed class ProgressoComponentiForm : Form
         Controls.AddRange([_bar, _lblConteggio]);
     }
 
-    /// <summary>Sets the bar to done of total, for example "12 / 40 assiemi analizzati".</summary>
-    public void Aggiorna(int done, int total)
+    /// <summary>Sets the bar to fatti of totale, for example "12 / 40 assiemi analizzati".</summary>
+    public void Aggiorna(int fatti, int totale)
     {
-        _bar.Maximum = Math.Max(total, 1);
-        _bar.Value = Math.Clamp(done, 0, _bar.Maximum);
-        _lblConteggio.Text = $"{done:N0} / {total:N0} assiemi analizzati";
+        _bar.Maximum = Math.Max(totale, 1);
+        _bar.Value = Math.Clamp(fatti, 0, _bar.Maximum);
+        _lblConteggio.Text = $"{fatti:N0} / {totale:N0} assiemi analizzati";
     }
 }

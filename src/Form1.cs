@@ -1334,11 +1334,7 @@ public class Form1 : Form
         // through this form's BeginInvoke because forms must be touched on the UI thread; the UI
         // thread runs it from the dialog's modal loop, even if the scan ended before the dialog
         // was shown.
-        scanTask.ContinueWith(_ =>
-        {
-            BeginInvoke(new Action(dialog.Close));
-        },
-            TaskScheduler.Default);
+        scanTask.ContinueWith(_ => BeginInvoke(new Action(dialog.Close)), TaskScheduler.Default);
         // Blocks here until the dialog closes.
         dialog.ShowDialog(this);
 

@@ -47,12 +47,12 @@ internal static class DistintaBaseImporter
     /// </summary>
     public static (string percorsoCsv, List<(string Modello, string Descrizione)> righe) ConvertiInCsv(string percorsoInput, string? cartellaOutput = null)
     {
-        var testoGrezzo = EImmagineSpreadsheetMl(percorsoInput)
+        var righeLette = EImmagineSpreadsheetMl(percorsoInput)
             ? LeggiRigheSpreadsheetMl(percorsoInput)
             : LeggiRigheExcelBinario(percorsoInput);
         // Skip(1) drops the header row in both forms; a row is kept if either of its cells is
         // non-empty.
-        var righe = testoGrezzo.Skip(1).Where(r => r.Item1.Length > 0 || r.Item2.Length > 0).ToList();
+        var righe = righeLette.Skip(1).Where(r => r.Modello.Length > 0 || r.Descrizione.Length > 0).ToList();
 
         // Aggiunta condizionata, nessun altro cambio alla distinta letta.
         var corrispondenzaNome = NomeFileDistintaRegex.Match(Path.GetFileNameWithoutExtension(percorsoInput));
@@ -61,7 +61,7 @@ internal static class DistintaBaseImporter
         if (corrispondenzaNome.Success)
         {
             var codiceGenerale = corrispondenzaNome.Groups["codice"].Value;
-            if (!righe.Any(r => string.Equals(r.Item1, codiceGenerale, StringComparison.OrdinalIgnoreCase)))
+            if (!righe.Any(r => string.Equals(r.Modello, codiceGenerale, StringComparison.OrdinalIgnoreCase)))
             {
                 righe.Insert(0, (codiceGenerale, "Assieme generale"));
             }

@@ -42,7 +42,7 @@ public static class AssemblyComponentScanner
     /// codici noti presenti nel testo con un riferimento di posizionamento
     /// o con occorrenze sufficienti.
     /// </summary>
-    public static HashSet<string> EstraiCodiciReferenziati(string percorsoAsm, ICollection<string> codiciNoti = null)
+    public static HashSet<string> EstraiCodiciReferenziati(string percorsoAsm, ICollection<string>? codiciNoti = null)
     {
         var testo = Encoding.Latin1.GetString(File.ReadAllBytes(percorsoAsm));
 

@@ -29,7 +29,6 @@ public class Form1 : Form
     private static readonly string[] NomiFasi = { "1. Database", "2. Importa Distinta Base", "3. Crea cartella raw", "4. Trova componenti referenziati", "5. Verifica completezza" };
     private static readonly string[] TipiPredefiniti = { "prt", "asm" };
 
-    private static readonly Color ColorePrimario = Color.FromArgb(0x00, 0x63, 0xB1);
     /// <summary>
     /// Per-user settings folder under the roaming application data path; it is created on the first
     /// save.
@@ -508,7 +507,7 @@ public class Form1 : Form
         _gridImport.ColumnHeadersDefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleLeft;
         _gridImport.RowTemplate.Height = 26;
         _gridImport.AlternatingRowsDefaultCellStyle.BackColor = Color.FromArgb(0xF5, 0xF7, 0xFA);
-        _gridImport.DefaultCellStyle.SelectionBackColor = ColorePrimario;
+        _gridImport.DefaultCellStyle.SelectionBackColor = UiStile.ColorePrimario;
         _gridImport.DefaultCellStyle.Padding = new Padding(4, 0, 4, 0);
         // The column names componente and descrizione are the keys VerificaCodiciNelDb uses to
         // read cells.
@@ -566,7 +565,7 @@ public class Form1 : Form
         _gridRaw.ColumnHeadersDefaultCellStyle.Font = new Font(Font, FontStyle.Bold);
         _gridRaw.RowTemplate.Height = 26;
         _gridRaw.AlternatingRowsDefaultCellStyle.BackColor = Color.FromArgb(0xF5, 0xF7, 0xFA);
-        _gridRaw.DefaultCellStyle.SelectionBackColor = ColorePrimario;
+        _gridRaw.DefaultCellStyle.SelectionBackColor = UiStile.ColorePrimario;
         _gridRaw.DefaultCellStyle.Padding = new Padding(4, 0, 4, 0);
         _gridRaw.Columns.Add("componente", "Componente");
         // This second column holds the paths joined with "; ", which ApriCartellaFileSelezionato
